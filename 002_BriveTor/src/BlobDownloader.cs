@@ -106,7 +106,7 @@ public sealed class BlobDownloader
             resume = 0;
         }
 
-        await using (var output = new FileStream(
+        using (var output = new FileStream(
             partPath,
             continuing ? FileMode.Append : FileMode.Create,
             FileAccess.Write,
@@ -114,7 +114,7 @@ public sealed class BlobDownloader
             BufferSize,
             useAsync: true))
         {
-            await using var source = await response.Content.ReadAsStreamAsync(link.Token);
+            using var source = await response.Content.ReadAsStreamAsync(link.Token);
 
             var buffer = new byte[BufferSize];
             var written = resume;
@@ -171,16 +171,16 @@ public sealed class BlobDownloader
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             long length = 0;
 
-            await using var source = new FileStream(
+            using var source = new FileStream(
                 partPath, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, useAsync: true);
 
             // file.Size and file.Sha256 describe the unpacked bytes; the blob length is checked
             // separately during download.
-            await using Stream input = file.Encoding == "gzip"
+            using Stream input = file.Encoding == "gzip"
                 ? new System.IO.Compression.GZipStream(source, System.IO.Compression.CompressionMode.Decompress)
                 : source;
 
-            await using var output = new FileStream(
+            using var output = new FileStream(
                 targetPath, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, useAsync: true);
 
             var buffer = new byte[BufferSize];

@@ -46,6 +46,9 @@ public readonly record struct DisplaySize(int Width, int Height)
     }
 }
 
+/// How the game's window is shown.
+public enum GameWindowMode { Windowed, Borderless, Exclusive }
+
 /// One prefs entry to write, as text or as a number.
 public sealed record PrefWrite(string Key, string? Text = null, int? Number = null);
 

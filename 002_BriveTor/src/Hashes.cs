@@ -20,7 +20,7 @@ public static class Hashes
         // Fed one block at a time, so a file of any size is hashed with only the one buffer held
         // in memory.
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize,
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize,
             FileOptions.Asynchronous | FileOptions.SequentialScan);
 
         // Reused across every read; only the first count bytes of each read are fresh, which is

@@ -146,7 +146,7 @@ public static class ReleasePublisher
             ? staged.ReadPatchNotes()
             : PatchNotesCodec.Chain(options.PatchNote!, await EarlierPatchNotesAsync(stage, options.Product, ct));
         var notes = options.Notes
-                    ?? (options.PatchNote is { } entry ? new LocalizedText(entry.En?.Title, entry.Ro?.Title) : null);
+                    ?? (options.PatchNote is { } patchNote ? new LocalizedText(patchNote.En?.Title, patchNote.Ro?.Title) : null);
 
         var manifest = new ReleaseManifest
         {
@@ -240,9 +240,9 @@ public static class ReleasePublisher
         // Packing goes to a temporary file, so an interrupted run never leaves a partial blob
         // under the final name that a later run would reuse.
         var temporary = packed + ".tmp";
-        await using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true))
-        await using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true))
-        await using (var gzip = new GZipStream(output, CompressionLevel.SmallestSize))
+        using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true))
+        using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true))
+        using (var gzip = new GZipStream(output, CompressionLevel.SmallestSize))
             await input.CopyToAsync(gzip, ct);
 
         var packedSize = new FileInfo(temporary).Length;

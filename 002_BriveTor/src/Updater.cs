@@ -15,6 +15,9 @@ public sealed record UpdaterOptions(Uri ManifestUri, byte[] PublicKey, string In
     public TimeSpan RetryDelay { get; init; } = TimeSpan.FromSeconds(2);
 }
 
+/// <summary>What an update is doing now.</summary>
+public enum UpdatePhase { Verifying, Downloading, Installing }
+
 public readonly record struct UpdateProgress(
     UpdatePhase Phase, long Done, long Total, int FilesDone, int FilesTotal);
 
@@ -288,9 +291,17 @@ public sealed class GameUpdater
 
             try
             {
-                await _downloader.EnsureBlobAsync(
-                    BlobUri(file), DownloadFolder, file.Sha256, file.Encoding,
-                    file.BlobSize, file.Chunks,
+                var staged = Path.Combine(StagingFolder, file.Sha256);
+                // A blob staged whole by an earlier run is not fetched again.
+                if (await IsStagedAsync(staged, file, token))
+                {
+                    Interlocked.Add(ref done, file.BlobSize - PartLength(file));
+                    Report();
+                    return;
+                }
+                var part = Path.Combine(DownloadFolder, file.Sha256 + "." + file.Encoding + ".part");
+                await _downloader.DownloadAsync(
+                    BlobUri(file), part, file.BlobSize,
                     n =>
                     {
                         counted += n;
@@ -300,9 +311,7 @@ public sealed class GameUpdater
                         Report();
                     },
                     token);
-                await _downloader.EnsureFileAsync(
-                    DownloadFolder + "/" + _downloader.FileNameFor(file.Sha256, file.Encoding),
-                    file.Encoding, file.Sha256, file.Size, token);
+                await BlobDownloader.ExtractAsync(part, file, staged, token);
             }
             finally
             {
