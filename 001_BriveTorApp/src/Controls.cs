@@ -17,7 +17,7 @@ internal abstract class BackdropControl : Control
     }
 
     /// <summary>Logical-to-device pixel ratio at the control's DPI (1 at 96, 1.5 at 144).</summary>
-    protected float Px => DeviceDpi / 96f;
+    protected float Px => Theme.Dpi / 96f;
 
     // Draws this control's rectangle of the backdrop host's image, so the glass stays continuous behind translucent controls.
     protected override void OnPaintBackground(PaintEventArgs e)

@@ -6,7 +6,7 @@ using System.Drawing.Imaging;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Forms;
-using BriveTor.Core;
+using BriveTor;
 
 /// <summary>Settings are returned as values.</summary>
 internal sealed record SettingsChoice(GameSettings Game, string Language, bool MinimiseOnPlay, string InstallRoot);

@@ -21,7 +21,7 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
     private enum Mode { Busy, Install, Play, Retry, Running }
 
     /// <summary>Device pixels for one logical pixel; 1.0 at 96 DPI.</summary>
-    private float Px => DeviceDpi / 96f;
+    private float Px => Theme.Dpi / 96f;
     /// <summary>
     /// Converts a logical pixel count to device pixels, rounded to the nearest whole pixel. At 144
     /// DPI Px is 1.5, so S(46) gives 69 and S(TitleHeight) gives 66.
@@ -151,28 +151,18 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
         base.WndProc(ref m);
         // Only hits that the base window procedure already resolved as client area (HTCLIENT, 1)
         // are changed. Borders and other non-client results stay as they are.
-        if (m.Msg != 0x0084 /*WM_NCHITTEST*/ || m.Result != 1) { return; }
-        long lp = m.LParam;
+        if (m.Msg != 0x0084 /*WM_NCHITTEST*/ || m.Result != (IntPtr)1) { return; }
+        long lp = (long)m.LParam;
         // LParam packs the screen point as two 16-bit halves. The casts to short keep the
         // coordinates signed, so points on monitors left of or above the primary one come out
         // negative rather than huge.
         var p = PointToClient(new Point((short)lp, (short)(lp >> 16)));
         // HTCAPTION makes Windows drag the window. The title buttons are child windows that get
         // their own hit tests, so they stay clickable inside the band.
-        if (p.Y < S(TitleHeight)) { m.Result = 2; } // HTCAPTION
+        if (p.Y < S(TitleHeight)) { m.Result = (IntPtr)2; } // HTCAPTION
     }
 
     // --- Layout ------------------------------------------------------------
-
-    /// <summary>
-    /// A DPI change arrives as a system notification, so every pixel constant
-    /// is multiplied through <see cref="S"/> rather than divided by a zoom.
-    /// </summary>
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        ApplyScale();
-    }
 
     private void ApplyScale()
     {
@@ -378,11 +368,9 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
         _root = _config.InstallRoot ?? _settings.InstallRoot ?? LauncherConfig.DefaultInstallRoot;
         // Before first paint: no string is on screen yet to re-lay out around.
         Strings.Language = _config.Language ?? _settings.Language ?? GamePrefs.Load().Locale ?? Strings.Language;
-        _http = new HttpClient(new SocketsHttpHandler
+        _http = new HttpClient(new HttpClientHandler
         {
-            AutomaticDecompression = DecompressionMethods.All,
-            ConnectTimeout = TimeSpan.FromSeconds(15),
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
         }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd(
             "BriveTor/" + _config.Version.ToString(3));
@@ -453,6 +441,100 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
         e is HttpRequestException
             || e is OperationCanceledException && !ct.IsCancellationRequested;
 
+    /// <summary>
+    /// The update flow: fetches the signed manifest, replaces the launcher when the release carries
+    /// a newer one, asks before a first install, then verifies, downloads and installs what the
+    /// disk lacks, and ends Ready (launching when asked) or in Retry with the reason.
+    /// </summary>
+    private async Task CheckAsync(bool repair, bool launch = false)
+    {
+        // One check or update at a time.
+        if (_busy || _selfUpdating) { return; }
+        _busy = true;
+        var ct = _closing.Token;
+        _note = null;
+        ShowRetryLink(false);
+        SetMode(Mode.Busy, Strings.Working);
+        SetPhase(Strings.Checking);
+        _progress.SetValue(null);
+        _sink.Clear();
+        _ticker.Start();
+        try
+        {
+            var updater = new GameUpdater(_http, new UpdaterOptions(_config.ManifestUri, _config.PublicKey, _root));
+            var manifest = (await updater.FetchManifestAsync(ct)).Manifest;
+            _manifest = manifest;
+            _notes.Show(manifest.ReadPatchNotes(), highlight: false);
+            var state = InstallState.Load(_root);
+            if (!_startVersionKnown)
+            {
+                _startVersion = state.IsInstalled ? state.Version : null;
+                _startVersionKnown = true;
+            }
+
+            if (manifest.Launcher is not null && Versions.Parse(manifest.LauncherVersion) > _config.Version
+                && await TrySelfUpdateAsync(updater, manifest, ct)) { return; }
+
+            // An interrupted install left its downloads behind: the player already said yes.
+            _firstInstall = !state.IsInstalled;
+            if (_firstInstall && !_installConfirmed && !GameUpdater.HasUnfinishedWork(_root))
+            {
+                long size = manifest.Files.GroupBy(f => f.Sha256).Sum(g => g.First().BlobSize);
+                SetPhase(Strings.ReadyToInstall, Strings.InstallTo(_root, ByteSize.Format(size)));
+                _progress.SetValue(0);
+                SetMode(Mode.Install, Strings.Install);
+                return;
+            }
+
+            // A manifest older than the installed release is a stale copy: what is installed stays.
+            if (state.IsInstalled && GameUpdater.IsStale(manifest, state))
+            {
+                _checked.Checked(DateTimeOffset.UtcNow);
+                Ready(state.Version, null);
+                return;
+            }
+
+            var plan = await Task.Run(() => updater.PlanAsync(manifest, state, repair, _sink, ct), ct);
+            if (!plan.UpToDate)
+            {
+                await Task.Run(() => updater.ApplyAsync(manifest, plan, state, _sink, ct), ct);
+            }
+            else
+            {
+                // Nothing to fetch: the hashes the plan recorded and the version are still kept.
+                state.Complete(manifest);
+                state.Save(_root);
+            }
+            _checked.Checked(DateTimeOffset.UtcNow);
+            Ready(manifest.Version, manifest.Notes);
+            if (launch) { Launch(); }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (GameRunningException) { ShowRunning(Strings.GameRunning); }
+        catch (Exception ex) when (IsNetwork(ex, ct)) { Fail(Strings.Offline, Strings.OfflineDetail); }
+        catch (UntrustedManifestException ex) { Fail(Strings.Untrusted, ex.Message); }
+        catch (InvalidManifestException ex) { Fail(Strings.InvalidManifest, ex.Message); }
+        catch (IntegrityException ex) { Fail(Strings.Damaged, ex.Message); }
+        catch (NotEnoughSpaceException ex) { Fail(Strings.DiskFull, ex.Message); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Fail(Strings.Error, ex.Message); }
+        finally
+        {
+            _ticker.Stop();
+            _busy = false;
+            UpdateLinks();
+        }
+    }
+
+    /// <summary>Leaves the window usable after a failed check, saying why.</summary>
+    private void Fail(string phase, string detail)
+    {
+        if (_manifest is null) { _notes.ShowUnavailable(); }
+        SetPhase(phase, detail, Theme.Error);
+        _progress.SetValue(0);
+        SetMode(Mode.Retry, Strings.Retry);
+        ShowRetryLink(true);
+    }
+
     private async Task<bool> TrySelfUpdateAsync(
         GameUpdater updater, ReleaseManifest manifest, CancellationToken ct)
     {
@@ -512,7 +594,7 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
         string? seen = _settings.NotesSeen;
         bool changedSinceSeen = seen is not null && seen != version;
         // Both flags are already computed, so the non-short-circuit | gives the same result as ||.
-        if (changedWhileOpen | changedSinceSeen) { _notes.Show(_manifest.ReadPatchNotes(), isNew: true); }
+        if (changedWhileOpen | changedSinceSeen) { _notes.Show(_manifest.ReadPatchNotes(), highlight: true); }
         // Settings are written only when the seen version actually changes.
         if (_settings.NotesSeen != version)
         {
@@ -741,9 +823,8 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
         using var dialog = new FolderBrowserDialog
         {
             Description = Strings.ChooseFolder,
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true,
-            InitialDirectory = Path.GetDirectoryName(current) ?? current,
+            SelectedPath = Path.GetDirectoryName(current) ?? current,
         };
         if (dialog.ShowDialog(this) != DialogResult.OK || string.IsNullOrEmpty(dialog.SelectedPath)) { return null; }
         return InstallFolders.ForPicked(dialog.SelectedPath);

@@ -94,8 +94,8 @@ internal sealed class PatchNotesPanel : BackdropControl
     {
         // The layout is cached on width, DPI and language together. Relayout forces a rebuild by
         // setting _layoutWidth to -1, which no real width can equal.
-        if (_layoutWidth == Width && _layoutDpi == DeviceDpi && _layoutLanguage == Strings.Language) return;
-        _layoutWidth = Width; _layoutDpi = DeviceDpi; _layoutLanguage = Strings.Language;
+        if (_layoutWidth == Width && _layoutDpi == Theme.Dpi && _layoutLanguage == Strings.Language) return;
+        _layoutWidth = Width; _layoutDpi = Theme.Dpi; _layoutLanguage = Strings.Language;
         _blocks.Clear();
         _contentHeight = 0f;
         // In non-notes states, or at zero width, the block list stays empty and _contentHeight

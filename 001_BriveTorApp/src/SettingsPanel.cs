@@ -22,7 +22,7 @@ internal sealed class SettingsPanel : Control, IBackdropHost
 
     /// <summary>The ordering the display stepper is offered in.</summary>
     private static readonly GameWindowMode[] Modes =
-        [GameWindowMode.Windowed, GameWindowMode.Borderless, GameWindowMode.Fullscreen];
+        [GameWindowMode.Windowed, GameWindowMode.Borderless, GameWindowMode.Exclusive];
 
     private readonly LauncherForm _form;
     private SettingsContext? _context;
@@ -82,7 +82,7 @@ internal sealed class SettingsPanel : Control, IBackdropHost
     /// <summary>
     /// Scale factor relative to 96 DPI; at 144 DPI, S(50) gives 75.
     /// </summary>
-    private float Px => DeviceDpi / 96f;
+    private float Px => Theme.Dpi / 96f;
     private int S(float logical) => (int)Math.Round(logical * Px);
 
     /// <summary>
