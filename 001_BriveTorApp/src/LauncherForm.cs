@@ -448,6 +448,7 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
     /// </summary>
     private async Task CheckAsync(bool repair, bool launch = false)
     {
+        if (_config.NotesPreview is not null) { ShowPreview(); return; }
         // One check or update at a time.
         if (_busy || _selfUpdating) { return; }
         _busy = true;
