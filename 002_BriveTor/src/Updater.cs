@@ -299,7 +299,7 @@ public sealed class GameUpdater
                     Report();
                     return;
                 }
-                var part = Path.Combine(DownloadFolder, file.Sha256 + "." + file.Encoding + ".part");
+                var part = PartPath(file);
                 await _downloader.DownloadAsync(
                     BlobUri(file), part, file.BlobSize,
                     n =>
@@ -321,10 +321,13 @@ public sealed class GameUpdater
         });
     }
 
+    /// <summary>Where a blob is downloaded to, and resumed from.</summary>
+    string PartPath(ManifestFile file) => Path.Combine(DownloadFolder, file.Sha256 + "." + file.Encoding + ".part");
+
     /// <summary>How much of this blob is already on disk, for the progress baseline.</summary>
     long PartLength(ManifestFile file)
     {
-        var part = new FileInfo(Path.Combine(DownloadFolder, file.Sha256 + "." + file.Encoding + ".part"));
+        var part = new FileInfo(PartPath(file));
         // The clamp keeps an oversized part from pushing the baseline past the total.
         return part.Exists ? Math.Min(part.Length, file.BlobSize) : 0;
     }
