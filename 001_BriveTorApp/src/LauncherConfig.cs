@@ -9,6 +9,9 @@ internal sealed class LauncherConfig
     /// <summary>The public half of the release key (stubs/dev-release.key, the development key; a real release replaces both).</summary>
     private const string ReleasePublicKey = "9Ca1z8++PPUq+nk+3Q3c0ss3w7+T5zwSpZehEXOEVBY=";
 
+    private static readonly Uri DefaultManifestUri = new("https://updates.evvonex.example/evvonex-windows-x64/manifest.json");
+    private static readonly Uri DefaultApiUri = new("https://api.evvonex.example/");
+
     public static string DefaultInstallRoot =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), InstallFolders.GameFolderName);
 
@@ -33,9 +36,9 @@ internal sealed class LauncherConfig
     /// <summary>--notes-preview-new: the preview marks the newest notes as new.</summary>
     public bool NotesPreviewNew { get; private init; }
 
-    public Uri ManifestUri { get; private init; } = new("https://updates.evvonex.example/evvonex-windows-x64/manifest.json");
+    public Uri ManifestUri { get; private init; } = DefaultManifestUri;
 
-    public Uri ApiUri { get; private init; } = new("https://api.evvonex.example/");
+    public Uri ApiUri { get; private init; } = DefaultApiUri;
 
     public byte[] PublicKey { get; } = Convert.FromBase64String(ReleasePublicKey);
 
@@ -58,8 +61,8 @@ internal sealed class LauncherConfig
             Language = Value("--lang") is "en" or "ro" ? Value("--lang") : null,
             NotesPreview = Value("--notes-preview"),
             NotesPreviewNew = args.Contains("--notes-preview-new"),
-            ManifestUri = Value("--manifest") is { } manifest ? new Uri(manifest) : new LauncherConfig().ManifestUri,
-            ApiUri = Value("--api") is { } api ? new Uri(api) : new LauncherConfig().ApiUri,
+            ManifestUri = Value("--manifest") is { } manifest ? new Uri(manifest) : DefaultManifestUri,
+            ApiUri = Value("--api") is { } api ? new Uri(api) : DefaultApiUri,
         };
     }
 }

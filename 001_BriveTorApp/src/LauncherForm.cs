@@ -480,7 +480,8 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
             _firstInstall = !state.IsInstalled;
             if (_firstInstall && !_installConfirmed && !GameUpdater.HasUnfinishedWork(_root))
             {
-                long size = manifest.Files.GroupBy(f => f.Sha256).Sum(g => g.First().BlobSize);
+                // Everything is missing on a first install, and each shared blob is fetched once.
+                long size = new UpdatePlan { Missing = manifest.Files, Obsolete = [] }.DownloadBytes;
                 SetPhase(Strings.ReadyToInstall, Strings.InstallTo(_root, ByteSize.Format(size)));
                 _progress.SetValue(0);
                 SetMode(Mode.Install, Strings.Install);
