@@ -16,7 +16,7 @@ internal abstract class BackdropControl : Control
         SetStyle(ControlStyles.Selectable, false);
     }
 
-    /// <summary>Logical-to-device pixel ratio at the control's DPI (1 at 96, 1.5 at 144).</summary>
+    /// <summary>Logical-to-device pixel ratio at the screen's DPI (1 at 96, 1.5 at 144).</summary>
     protected float Px => Theme.Dpi / 96f;
 
     // Draws this control's rectangle of the backdrop host's image, so the glass stays continuous behind translucent controls.

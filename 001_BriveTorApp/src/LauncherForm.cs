@@ -450,7 +450,7 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
     {
         if (_config.NotesPreview is not null) { ShowPreview(); return; }
         // One check or update at a time.
-        if (_busy || _selfUpdating) { return; }
+        if (_busy) { return; }
         _busy = true;
         var ct = _closing.Token;
         _note = null;

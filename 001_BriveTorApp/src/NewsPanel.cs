@@ -31,7 +31,7 @@ internal sealed class NewsPanel : BackdropControl
     public void Show(IReadOnlyList<NewsItem>? items)
     {
         var before = PreferredLogicalHeight;
-        _items = items?.Take(NewsFeed.MaxItems).ToList();
+        _items = items;
         _shown = true;
         Relabel();
         if (PreferredLogicalHeight != before)
