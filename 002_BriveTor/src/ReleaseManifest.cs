@@ -96,14 +96,15 @@ public sealed record ReleaseManifest
         if (Versions.Parse(Version) is null)
             throw new InvalidManifestException("Version '" + Version + "' is not of the form 1.2.3.");
 
-        if (Files.Count == 0) throw new InvalidManifestException("The manifest lists no files.");
+        if (Files is not { Count: > 0 }) throw new InvalidManifestException("The manifest lists no files.");
 
         // Duplicates are checked without regard to case, so "A.dll" and "a.dll" count as the same
         // file. The executable lookup below is also case-insensitive.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (ManifestFile file in Files)
+        foreach (ManifestFile? file in Files)
         {
+            if (file is null) throw new InvalidManifestException("The manifest lists an empty file entry.");
             // Each file is validated before its path is added to the set, so only validated paths
             // can match the executable.
             file.Validate();

@@ -232,13 +232,16 @@ public static class ReleasePublisher
             if (there is null)
                 continue;
             if (there != here)
-                File.Copy(there, here, overwrite: true);
+            {
+                File.Copy(there, here + ".tmp", overwrite: true);
+                File.Move(here + ".tmp", here, overwrite: true);
+            }
             return new Blob(name, new FileInfo(here).Length, encoding);
         }
 
         var packed = Path.Combine(folder, BlobName(sha, "gzip"));
-        // Packing goes to a temporary file, so an interrupted run never leaves a partial blob
-        // under the final name that a later run would reuse.
+        // Packing and the plain copy go to a temporary file, so an interrupted run never leaves a
+        // partial blob under the final name that a later run would reuse.
         var temporary = packed + ".tmp";
         using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true))
         using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true))
@@ -256,7 +259,8 @@ public static class ReleasePublisher
 
         File.Delete(temporary);
         var plain = Path.Combine(folder, BlobName(sha, "identity"));
-        File.Copy(source, plain, overwrite: true);
+        File.Copy(source, temporary, overwrite: true);
+        File.Move(temporary, plain, overwrite: true);
         return new Blob(Path.GetFileName(plain), size, "identity");
     }
 

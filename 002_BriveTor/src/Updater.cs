@@ -296,6 +296,7 @@ public sealed class GameUpdater
                 if (await IsStagedAsync(staged, file, token))
                 {
                     Interlocked.Add(ref done, file.BlobSize - PartLength(file));
+                    Interlocked.Increment(ref filesDone);
                     Report();
                     return;
                 }
@@ -312,6 +313,8 @@ public sealed class GameUpdater
                     },
                     token);
                 await BlobDownloader.ExtractAsync(part, file, staged, token);
+                Interlocked.Increment(ref filesDone);
+                Report();
             }
             finally
             {
