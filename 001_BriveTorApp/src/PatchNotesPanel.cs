@@ -338,7 +338,7 @@ internal sealed class PatchNotesPanel : BackdropControl
             {
                 // The clip is saved and restored around the rounded-path intersection, so the
                 // header wash stays inside the corners without changing the clip used later.
-                var saved = g.Clip;
+                using var saved = g.Clip;
                 g.SetClip(path, CombineMode.Intersect);
                 g.FillRectangle(tint, band);
                 g.Clip = saved;
