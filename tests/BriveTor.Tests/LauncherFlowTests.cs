@@ -52,6 +52,13 @@ public class LauncherFlowTests
         LauncherForm? form = null;
         var ui = new Thread(() =>
         {
+            // Under Xvfb, Mono's first opening of its drawing display now and then fails (the server
+            // closes the new connection); Mono leaves it unopened then, so opening it here may retry.
+            for (var tries = 1; ; tries++)
+            {
+                try { System.Drawing.Graphics.FromHwnd(IntPtr.Zero).Dispose(); break; }
+                catch (NotSupportedException) when (tries < 3) { }
+            }
             form = new LauncherForm(config);
             Application.Run(form);
         });
