@@ -1,7 +1,6 @@
 namespace BriveTor.App;
 
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 /// <summary>
@@ -10,16 +9,16 @@ using System.Windows.Forms;
 /// </summary>
 internal abstract class FocusableControl : BackdropControl
 {
-	protected FocusableControl() : base()
+	protected FocusableControl()
 	{
-		base.SetStyle(ControlStyles.Selectable, true);
-		base.TabStop = true;
+		SetStyle(ControlStyles.Selectable, true);
+		TabStop = true;
 	}
 
 	protected override void OnMouseDown(MouseEventArgs e)
 	{
-		if(base.Enabled)
-			base.Focus();
+		if(Enabled)
+			Focus();
 		base.OnMouseDown(e);
 	}
 }
@@ -32,20 +31,20 @@ internal sealed class TabButton : ClickableControl
 {
 	private bool _selected;
 
-	public TabButton() : base()
-		=> base.AccessibleRole = AccessibleRole.PageTab;
+	public TabButton()
+		=> AccessibleRole = AccessibleRole.PageTab;
 	public event Action<int>? Step;
 
 	public bool Selected
 	{
 		get => _selected;
-		set { _selected = value; base.AccessibleDescription = value ? Strings.SelectedTab : ""; base.Invalidate(); }
+		set { _selected = value; AccessibleDescription = value ? Strings.SelectedTab : ""; Invalidate(); }
 	}
 
 	protected override void OnTextChanged(EventArgs e)
 	{
-		base.AccessibleName = Text;
-		base.Invalidate();
+		AccessibleName = Text;
+		Invalidate();
 		base.OnTextChanged(e);
 	}
 
@@ -73,17 +72,17 @@ internal sealed class TabButton : ClickableControl
 		float px = Px;
 		if(_selected || Hovered)
 			using(SolidBrush wash = new SolidBrush(Color.FromArgb(_selected ? 40 : 20, Theme.Amber)))
-				g.FillRectangle(wash, base.ClientRectangle);
+				g.FillRectangle(wash, ClientRectangle);
 		if(_selected)
 			using(SolidBrush bar = new SolidBrush(Theme.Amber))
-				g.FillRectangle(bar, 0f, 4f * px, 3f * px, base.Height - 8f * px);
+				g.FillRectangle(bar, 0f, 4f * px, 3f * px, Height - 8f * px);
 		if(Focused)
 			using(Pen focus = new Pen(Theme.Gold, px) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dot })
-				g.DrawRectangle(focus, 2f * px, 2f * px, base.Width - 4f * px - 1, base.Height - 4f * px - 1);
+				g.DrawRectangle(focus, 2f * px, 2f * px, Width - 4f * px - 1, Height - 4f * px - 1);
 		using Font display = Theme.DisplayFont(15f * Px, FontStyle.Bold);
 		using SolidBrush ink = new SolidBrush(_selected ? Theme.Amber : Hovered || Focused ? Theme.Parchment : Theme.Muted);
 		using StringFormat format = new StringFormat { LineAlignment = StringAlignment.Center };
-		g.DrawString(Text.ToUpperInvariant(), display, ink, new RectangleF(16f * px, 0, base.Width - 20f * px, base.Height), format);
+		g.DrawString(Text.ToUpperInvariant(), display, ink, new RectangleF(16f * px, 0, Width - 20f * px, Height), format);
 	}
 }
 
@@ -95,8 +94,8 @@ internal sealed class Stepper : FocusableControl
 
 	public string Label { get; set; } = "";
 
-	public Stepper() : base()
-		=> base.AccessibleRole = AccessibleRole.ComboBox;
+	public Stepper()
+		=> AccessibleRole = AccessibleRole.ComboBox;
 	public event EventHandler? ValueChanged;
 
 	public IReadOnlyList<string> Items => _items;
@@ -115,7 +114,7 @@ internal sealed class Stepper : FocusableControl
 				return;
 			_index = n;
 			Describe();
-			base.Invalidate();
+			Invalidate();
 			ValueChanged?.Invoke(this, EventArgs.Empty);
 		}
 	}
@@ -129,15 +128,15 @@ internal sealed class Stepper : FocusableControl
 		_items = items;
 		_index = items.Count == 0 ? 0 : Math.Clamp(index, 0, items.Count - 1);
 		Describe();
-		base.Invalidate();
+		Invalidate();
 	}
 
 	private void Describe()
 	{
 		// The label and current item go into both Text and AccessibleName so assistive tools
 		// announce the setting with its value.
-		Text = base.AccessibleName = Label + ": " + (_items.Count > 0 ? _items[_index] : "");
-		base.AccessibleDescription = Strings.StepperHelp;
+		Text = AccessibleName = Label + ": " + (_items.Count > 0 ? _items[_index] : "");
+		AccessibleDescription = Strings.StepperHelp;
 	}
 
 	private float Arrow => 40f * Px;
@@ -145,13 +144,13 @@ internal sealed class Stepper : FocusableControl
 	protected override void OnMouseDown(MouseEventArgs e)
 	{
 		base.OnMouseDown(e);
-		if(!base.Enabled || e.Button != MouseButtons.Left)
+		if(!Enabled || e.Button != MouseButtons.Left)
 			return;
 		// Only the 40-pixel arrow zones at each end step the value. Clicks on the centre text
 		// change nothing.
 		if(e.X < Arrow)
 			Index--;
-		else if(e.X > base.Width - Arrow)
+		else if(e.X > Width - Arrow)
 			Index++;
 	}
 
@@ -176,21 +175,21 @@ internal sealed class Stepper : FocusableControl
 		Graphics g = e.Graphics;
 		Theme.Smooth(g);
 		float px = Px;
-		using(System.Drawing.Drawing2D.GraphicsPath frame = Theme.Rounded(new RectangleF(0.5f * px, 0.5f * px, base.Width - px - 1, base.Height - px - 1), 4f * px))
-		using(SolidBrush wash = new SolidBrush(Color.FromArgb(base.Enabled ? 220 : 120, 20, 17, 24)))
+		using(System.Drawing.Drawing2D.GraphicsPath frame = Theme.Rounded(new RectangleF(0.5f * px, 0.5f * px, Width - px - 1, Height - px - 1), 4f * px))
+		using(SolidBrush wash = new SolidBrush(Color.FromArgb(Enabled ? 220 : 120, 20, 17, 24)))
 		{
 			g.FillPath(wash, frame);
-			using Pen rule = new Pen(base.Enabled ? (Focused ? Theme.Amber : Hovered ? Theme.Gold : Theme.GoldDim) : Color.FromArgb(90, Theme.GoldDim), (Focused ? 1.6f : 1f) * px);
+			using Pen rule = new Pen(Enabled ? (Focused ? Theme.Amber : Hovered ? Theme.Gold : Theme.GoldDim) : Color.FromArgb(90, Theme.GoldDim), (Focused ? 1.6f : 1f) * px);
 			g.DrawPath(rule, frame);
 		}
 		// A chevron is drawn active only when a step that way would move.
-		bool before = base.Enabled && _index > 0, after = base.Enabled && _index < _items.Count - 1;
-		DrawChevron(g, Arrow / 2, base.Height / 2f, -1, before);
-		DrawChevron(g, base.Width - Arrow / 2, base.Height / 2f, 1, after);
+		bool before = Enabled && _index > 0, after = Enabled && _index < _items.Count - 1;
+		DrawChevron(g, Arrow / 2, Height / 2f, -1, before);
+		DrawChevron(g, Width - Arrow / 2, Height / 2f, 1, after);
 		using Font ui = Theme.BodyFont(14.5f * px);
-		using SolidBrush ink = new SolidBrush(base.Enabled ? Theme.Parchment : Theme.Muted);
+		using SolidBrush ink = new SolidBrush(Enabled ? Theme.Parchment : Theme.Muted);
 		using StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
-		g.DrawString(_items.Count > 0 ? _items[_index] : "", ui, ink, new RectangleF(Arrow, 0, base.Width - 2 * Arrow, base.Height), format);
+		g.DrawString(_items.Count > 0 ? _items[_index] : "", ui, ink, new RectangleF(Arrow, 0, Width - 2 * Arrow, Height), format);
 	}
 
 	private void DrawChevron(Graphics g, float cx, float cy, int direction, bool active)
@@ -212,9 +211,9 @@ internal sealed class VolumeSlider : FocusableControl
 
 	public string Label { get; set; } = "";
 
-	public VolumeSlider() : base()
+	public VolumeSlider()
 	{
-		base.AccessibleRole = AccessibleRole.Slider;
+		AccessibleRole = AccessibleRole.Slider;
 		Cursor = Cursors.Hand;
 	}
 	public event EventHandler? ValueChanged;
@@ -229,7 +228,7 @@ internal sealed class VolumeSlider : FocusableControl
 				return;
 			_value = n;
 			Describe();
-			base.Invalidate();
+			Invalidate();
 			ValueChanged?.Invoke(this, EventArgs.Empty);
 		}
 	}
@@ -239,19 +238,19 @@ internal sealed class VolumeSlider : FocusableControl
 	{
 		_value = Math.Clamp(value, 0, 100);
 		Describe();
-		base.Invalidate();
+		Invalidate();
 	}
 
 	private void Describe()
 	{
-		Text = base.AccessibleName = Label + ": " + _value + " %";
-		base.AccessibleDescription = Strings.SliderHelp;
+		Text = AccessibleName = Label + ": " + _value + " %";
+		AccessibleDescription = Strings.SliderHelp;
 	}
 
 	/// <summary>
 	/// The track leaves 76 pixels at the right for the percent label drawn at Width - 60.
 	/// </summary>
-	private RectangleF Track => new RectangleF(10f * Px, base.Height / 2f - 3f * Px, base.Width - 76f * Px, 6f * Px);
+	private RectangleF Track => new RectangleF(10f * Px, Height / 2f - 3f * Px, Width - 76f * Px, 6f * Px);
 
 	private void SetFromMouse(int x)
 	{
@@ -264,14 +263,14 @@ internal sealed class VolumeSlider : FocusableControl
 	protected override void OnMouseDown(MouseEventArgs e)
 	{
 		base.OnMouseDown(e);
-		if(base.Enabled && e.Button == MouseButtons.Left)
+		if(Enabled && e.Button == MouseButtons.Left)
 			SetFromMouse(e.X);
 	}
 
 	protected override void OnMouseMove(MouseEventArgs e)
 	{
 		base.OnMouseMove(e);
-		if(base.Enabled && e.Button == MouseButtons.Left)
+		if(Enabled && e.Button == MouseButtons.Left)
 			SetFromMouse(e.X);
 	}
 
@@ -301,24 +300,24 @@ internal sealed class VolumeSlider : FocusableControl
 		Theme.Smooth(g);
 		float px = Px;
 		RectangleF track = Track;
-		using(SolidBrush bed = new SolidBrush(Color.FromArgb(base.Enabled ? 230 : 120, 20, 17, 24)))
+		using(SolidBrush bed = new SolidBrush(Color.FromArgb(Enabled ? 230 : 120, 20, 17, 24)))
 			g.FillRectangle(bed, track);
-		using(Pen rule = new Pen(base.Enabled ? Theme.GoldDim : Color.FromArgb(90, Theme.GoldDim), px))
+		using(Pen rule = new Pen(Enabled ? Theme.GoldDim : Color.FromArgb(90, Theme.GoldDim), px))
 			g.DrawRectangle(rule, track.X, track.Y, track.Width, track.Height);
 		// The thumb centre sits at the same fraction of the track as the value, so the fill and
 		// the knob agree.
 		float thumb = track.X + track.Width * _value / 100f;
 		if(_value > 0)
-			using(System.Drawing.Drawing2D.LinearGradientBrush fill = new System.Drawing.Drawing2D.LinearGradientBrush(new RectangleF(track.X, track.Y, track.Width, track.Height), Theme.Gold, Theme.Amber, System.Drawing.Drawing2D.LinearGradientMode.Horizontal))
+			using(System.Drawing.Drawing2D.LinearGradientBrush fill = new System.Drawing.Drawing2D.LinearGradientBrush(track, Theme.Gold, Theme.Amber, System.Drawing.Drawing2D.LinearGradientMode.Horizontal))
 				g.FillRectangle(fill, track.X, track.Y, thumb - track.X, track.Height);
 		float radius = 8f * px;
-		using(SolidBrush knob = new SolidBrush(base.Enabled ? Theme.Amber : Theme.Muted))
-			g.FillEllipse(knob, thumb - radius, base.Height / 2f - radius, radius * 2f, radius * 2f);
+		using(SolidBrush knob = new SolidBrush(Enabled ? Theme.Amber : Theme.Muted))
+			g.FillEllipse(knob, thumb - radius, Height / 2f - radius, radius * 2f, radius * 2f);
 		using(Pen ring = new Pen(Focused ? Theme.Parchment : Theme.Gold, (Focused ? 2f : 1.2f) * px))
-			g.DrawEllipse(ring, thumb - radius, base.Height / 2f - radius, radius * 2f, radius * 2f);
+			g.DrawEllipse(ring, thumb - radius, Height / 2f - radius, radius * 2f, radius * 2f);
 		using Font ui = Theme.BodyFont(14f * px);
-		using SolidBrush ink = new SolidBrush(base.Enabled ? Theme.Parchment : Theme.Muted);
+		using SolidBrush ink = new SolidBrush(Enabled ? Theme.Parchment : Theme.Muted);
 		using StringFormat right = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
-		g.DrawString(_value + " %", ui, ink, new RectangleF(base.Width - 60f * px, 0, 58f * px, base.Height), right);
+		g.DrawString(_value + " %", ui, ink, new RectangleF(Width - 60f * px, 0, 58f * px, Height), right);
 	}
 }

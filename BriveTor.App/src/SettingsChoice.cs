@@ -1,13 +1,5 @@
 namespace BriveTor.App;
 
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows.Forms;
-using BriveTor;
-
 /// <summary>Settings are returned as values.</summary>
 internal sealed record SettingsChoice(GameSettings Game, string Language, bool MinimiseOnPlay, string InstallRoot);
 
