@@ -1,7 +1,6 @@
-/* Required-space guard. */
-
 namespace BriveTor;
 
+/// <summary>The free space an update needs before it writes.</summary>
 public static class DiskSpace
 {
     /// <summary>

@@ -1,6 +1,3 @@
-// Launcher-side bootstrap logging.
-using System.Runtime.CompilerServices;
-
 namespace BriveTor;
 
 /// <summary>

@@ -1,8 +1,8 @@
-/* Detection of a running game by resolved executable path. */
 using System.Diagnostics;
 
 namespace BriveTor;
 
+/// <summary>Detects a running game by its resolved executable path.</summary>
 public static class GameProcess
 {
     /// <summary>

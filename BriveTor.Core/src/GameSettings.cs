@@ -1,4 +1,3 @@
-/* Launcher settings contract and the exact prefs writes it produces. */
 using System.Globalization;
 
 namespace BriveTor;
@@ -33,7 +32,7 @@ public readonly record struct DisplaySize(int Width, int Height)
     {
         // The desktop is appended so it is always offered when it meets the minimum; Distinct
         // drops it if already supported.
-        var modes = supported
+        return supported
             .Append(desktop)
             .Where(s => s.Width >= MinWidth && s.Height >= MinHeight &&
                         s.Width <= desktop.Width && s.Height <= desktop.Height)
@@ -41,8 +40,6 @@ public readonly record struct DisplaySize(int Width, int Height)
             .OrderByDescending(s => s.Width)
             .ThenByDescending(s => s.Height)
             .ToList();
-
-        return modes;
     }
 }
 
@@ -52,6 +49,7 @@ public enum GameWindowMode { Windowed, Borderless, Exclusive }
 /// One prefs entry to write, as text or as a number.
 public sealed record PrefWrite(string Key, string? Text = null, int? Number = null);
 
+/// <summary>The game's settings the launcher offers, and the exact prefs writes a change produces.</summary>
 public sealed record GameSettings
 {
     public const string ModeKey = "er.display.mode";
@@ -114,17 +112,17 @@ public sealed record GameSettings
     /// Compares against what was loaded and lists the writes for what changed.
     public IReadOnlyList<PrefWrite> Changes(GameSettings before)
     {
-        var w = new List<PrefWrite>();
+        var writes = new List<PrefWrite>();
 
         // Mode and size are written together as one group, so the new mode key, the legacy flag
         // and the engine's own screen entries stay consistent.
         if (Mode != before.Mode || Size != before.Size)
         {
-            w.Add(new PrefWrite(ModeKey, ModeId(Mode)));
-            w.Add(new PrefWrite(LegacyFullscreenKey, Mode == GameWindowMode.Windowed ? "0" : "1"));
-            w.Add(new PrefWrite(SizeKey, Size?.Key ?? ""));
+            writes.Add(new PrefWrite(ModeKey, ModeId(Mode)));
+            writes.Add(new PrefWrite(LegacyFullscreenKey, Mode == GameWindowMode.Windowed ? "0" : "1"));
+            writes.Add(new PrefWrite(SizeKey, Size?.Key ?? ""));
             // Engine fullscreen codes: borderless 1, exclusive 0, windowed 3.
-            w.Add(new PrefWrite("Screenmanager Fullscreen mode",
+            writes.Add(new PrefWrite("Screenmanager Fullscreen mode",
                                 Number: Mode switch
                                 {
                                     GameWindowMode.Borderless => 1,
@@ -136,35 +134,35 @@ public sealed record GameSettings
             // key is written empty.
             if (Size is { } size)
             {
-                w.Add(new PrefWrite("Screenmanager Resolution Width", Number: size.Width));
-                w.Add(new PrefWrite("Screenmanager Resolution Height", Number: size.Height));
+                writes.Add(new PrefWrite("Screenmanager Resolution Width", Number: size.Width));
+                writes.Add(new PrefWrite("Screenmanager Resolution Height", Number: size.Height));
                 // Window dimensions are only written in windowed mode.
                 if (Mode == GameWindowMode.Windowed)
                 {
-                    w.Add(new PrefWrite("Screenmanager Resolution Window Width", Number: size.Width));
-                    w.Add(new PrefWrite("Screenmanager Resolution Window Height", Number: size.Height));
+                    writes.Add(new PrefWrite("Screenmanager Resolution Window Width", Number: size.Width));
+                    writes.Add(new PrefWrite("Screenmanager Resolution Window Height", Number: size.Height));
                 }
             }
         }
 
         if (Quality != before.Quality)
-            w.Add(new PrefWrite(QualityKey, Quality ?? ""));
+            writes.Add(new PrefWrite(QualityKey, Quality ?? ""));
 
         if (FrameRate != before.FrameRate)
-            w.Add(new PrefWrite(FrameRateKey, FrameRate));
+            writes.Add(new PrefWrite(FrameRateKey, FrameRate));
 
         if (!Volumes.SequenceEqual(before.Volumes))
         {
-            w.Add(new PrefWrite(
+            writes.Add(new PrefWrite(
                 VolumesKey,
                 string.Join(";", Volumes.Select(v => Math.Clamp(v, 0f, 1f).ToString("0.00", CultureInfo.InvariantCulture)))));
         }
 
         // A cleared locale is never written, so the previous stored locale remains.
         if (Locale != before.Locale && Locale is not null)
-            w.Add(new PrefWrite(LocaleKey, Locale));
+            writes.Add(new PrefWrite(LocaleKey, Locale));
 
-        return w;
+        return writes;
     }
 
     public static string ModeId(GameWindowMode mode) =>

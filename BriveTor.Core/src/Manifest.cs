@@ -34,7 +34,7 @@ public sealed record ManifestFile
             throw new InvalidManifestException($"'{Path}' is not a safe relative path.");
         // Paths under ".evvonex/" are refused so that no manifest entry can write into the
         // launcher's own folder. The check ignores case, so ".Evvonex/" is rejected as well.
-        if (Path.StartsWith(".evvonex/", StringComparison.OrdinalIgnoreCase))
+        if (Path.StartsWith(InstallState.FolderName + "/", StringComparison.OrdinalIgnoreCase))
             throw new InvalidManifestException($"'{Path}' is inside the launcher's own folder.");
         // A negative size is always an error. Zero is allowed for both, so empty files pass.
         if (Size < 0 || BlobSize < 0)
@@ -106,11 +106,11 @@ public sealed record PublishOptions(
     public bool Republish { get; init; } = false;
 
     /// <summary>Product identifier to publish; defaults to "evvonex-windows-x64".</summary>
-    public string Product { get; init; } = "evvonex-windows-x64";
+    public string Product { get; init; } = ReleaseManifest.WindowsProduct;
 
     /// <summary>Manifest path prefix added by the publisher.</summary>
     public string? PathPrefix { get; init; }
 
     /// <summary>File name of the product's launcher.</summary>
-    public string LauncherFileName { get; init; } = "BriveTor.exe";
+    public string LauncherFileName { get; init; } = ReleasePublisher.LauncherFileName;
 }

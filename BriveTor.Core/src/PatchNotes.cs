@@ -20,7 +20,7 @@ public sealed record PatchNote
 
     /// <summary>The ship date as a day, or <c>null</c> when none was recorded.</summary>
     public DateOnly? Day =>
-        DateOnly.TryParseExact(Date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+        DateOnly.TryParseExact(Date, PatchNotesCodec.DateFormat, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out var day) ? day : null;
 }
 

@@ -25,7 +25,7 @@ public static class ReleasePublisher
     /// </summary>
     public static bool IsExcluded(string relativePath) =>
         relativePath.Split('/').Any(s => s.EndsWith("_DoNotShip", StringComparison.OrdinalIgnoreCase)
-                                         || s.Equals(".evvonex", StringComparison.OrdinalIgnoreCase));
+                                         || s.Equals(InstallState.FolderName, StringComparison.OrdinalIgnoreCase));
 
     public static async Task<ReleaseManifest> PublishAsync(
         PublishOptions options,
@@ -52,7 +52,7 @@ public static class ReleasePublisher
             || !File.Exists(Path.Combine(build, options.Executable[prefix.Length..])))
             throw new FileNotFoundException($"{options.Executable} is not in {build}: is this the game build folder?");
 
-        var universal = options.Product == "evvonex-macos-universal";
+        var universal = options.Product == ReleaseManifest.MacProduct;
 
         // The launcher and its version come together or not at all; one without the other is
         // refused.
@@ -165,16 +165,16 @@ public static class ReleasePublisher
         };
         manifest.Validate(options.Product);
 
-        var bytes2 = manifest.ToJsonBytes();
+        var bytes = manifest.ToJsonBytes();
         // The signature covers exactly the bytes written below; changing the manifest after this
         // line would break verification.
-        var signature = Encoding.ASCII.GetBytes(Convert.ToBase64String(ReleaseSignature.Sign(bytes2, options.PrivateKey)) + "\n");
+        var signature = Encoding.ASCII.GetBytes(Convert.ToBase64String(ReleaseSignature.Sign(bytes, options.PrivateKey)) + "\n");
 
         // The versioned copy is written before the main one, so the main manifest never names a
         // version whose own manifest is missing.
-        WriteAtomically(Path.Combine(version, ManifestFileName), bytes2);
+        WriteAtomically(Path.Combine(version, ManifestFileName), bytes);
         WriteAtomically(Path.Combine(version, ManifestFileName + SignatureSuffix), signature);
-        WriteAtomically(Path.Combine(stage, ManifestFileName), bytes2);
+        WriteAtomically(Path.Combine(stage, ManifestFileName), bytes);
         WriteAtomically(Path.Combine(stage, ManifestFileName + SignatureSuffix), signature);
         // Written last, after both copies of the manifest and signature, so a reader that follows
         // this pointer finds the version's manifest already in place.

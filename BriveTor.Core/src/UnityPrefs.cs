@@ -1,10 +1,9 @@
-/* Unity PlayerPrefs codec: value name and data bytes. */
 using System.Globalization;
 using System.Text;
-using Microsoft.Win32;
 
 namespace BriveTor;
 
+/// <summary>Unity PlayerPrefs: the value name a key is stored under, and the data bytes of a text.</summary>
 public static class UnityPrefs
 {
     /// <summary>

@@ -6,7 +6,7 @@ namespace BriveTor;
 public sealed record UpdaterOptions(Uri ManifestUri, byte[] PublicKey, string InstallRoot)
 {
     /// <summary>Which <c>"files"[product]</c> section to read from the manifest.</summary>
-    public string Product { get; init; } = "evvonex-windows-x64";
+    public string Product { get; init; } = ReleaseManifest.WindowsProduct;
 
     public int Parallelism { get; init; } = 4;
 
