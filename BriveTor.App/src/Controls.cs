@@ -304,14 +304,14 @@ internal sealed class GlyphButton : ClickableControl
             g.FillRectangle(fill, ClientRectangle);
         }
         using var pen = new Pen(Hovered || Focused ? Theme.Parchment : Theme.Muted, 1.4f * s);
-        var c = Width / 2f;
-        var half = Height / 2f;
+        var cx = Width / 2f;
+        var cy = Height / 2f;
         var extent = 5.5f * s;
         switch (Glyph)
         {
             case Glyph.Close:
-                g.DrawLine(pen, c - extent, half - extent, c + extent, half + extent);
-                g.DrawLine(pen, c - extent, half + extent, c + extent, half - extent);
+                g.DrawLine(pen, cx - extent, cy - extent, cx + extent, cy + extent);
+                g.DrawLine(pen, cx - extent, cy + extent, cx + extent, cy - extent);
                 break;
             case Glyph.Settings:
                 var outer = 7.5f * s;
@@ -320,20 +320,20 @@ internal sealed class GlyphButton : ClickableControl
                 for (var i = 0; i < 8; i++)
                 {
                     var a = i * Math.PI / 4;
-                    g.DrawLine(pen, c + (float)Math.Cos(a) * inner, half + (float)Math.Sin(a) * inner, c + (float)Math.Cos(a) * outer, half + (float)Math.Sin(a) * outer);
+                    g.DrawLine(pen, cx + (float)Math.Cos(a) * inner, cy + (float)Math.Sin(a) * inner, cx + (float)Math.Cos(a) * outer, cy + (float)Math.Sin(a) * outer);
                 }
-                g.DrawEllipse(pen, c - inner, half - inner, inner * 2, inner * 2);
-                g.DrawEllipse(pen, c - 2 * s, half - 2 * s, 4 * s, 4 * s);
+                g.DrawEllipse(pen, cx - inner, cy - inner, inner * 2, inner * 2);
+                g.DrawEllipse(pen, cx - 2 * s, cy - 2 * s, 4 * s, 4 * s);
                 break;
             case Glyph.Website:
                 var radius = 7 * s;
-                g.DrawEllipse(pen, c - radius, half - radius, radius * 2, radius * 2);
-                g.DrawEllipse(pen, c - radius * 0.45f, half - radius, radius * 0.9f, radius * 2);
-                g.DrawLine(pen, c - radius, half, c + radius, half);
+                g.DrawEllipse(pen, cx - radius, cy - radius, radius * 2, radius * 2);
+                g.DrawEllipse(pen, cx - radius * 0.45f, cy - radius, radius * 0.9f, radius * 2);
+                g.DrawLine(pen, cx - radius, cy, cx + radius, cy);
                 break;
             // Any other glyph, such as minimise, draws a single horizontal bar.
             default:
-                g.DrawLine(pen, c - extent, half, c + extent, half);
+                g.DrawLine(pen, cx - extent, cy, cx + extent, cy);
                 break;
         }
     }
@@ -446,7 +446,7 @@ internal sealed class ProgressStrip : BackdropControl
             var fill = new RectangleF(inner.X, inner.Y, (float)(inner.Width * _shown), inner.Height);
             // The gradient spans the whole bar rather than the fill. At 50% the fill ends at the
             // mid colour, not full amber.
-            using var gradient = new LinearGradientBrush(new RectangleF(inner.X, inner.Y, inner.Width, inner.Height), Theme.Ember, Theme.Amber, LinearGradientMode.Horizontal);
+            using var gradient = new LinearGradientBrush(inner, Theme.Ember, Theme.Amber, LinearGradientMode.Horizontal);
             g.FillRectangle(gradient, fill);
         }
         using var edge = new Pen(Theme.Gold, s);

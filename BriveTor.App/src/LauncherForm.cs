@@ -238,7 +238,7 @@ internal sealed partial class LauncherForm : Form, IBackdropHost
             }
             using (var rule = new Pen(Color.FromArgb(120, Theme.GoldDim), Px))
             {
-                g.DrawLine(rule, 0, S(44), w, S(44));
+                g.DrawLine(rule, 0, S(TitleHeight), w, S(TitleHeight));
                 g.DrawLine(rule, S(32), h - S(140), w - S(32), h - S(140));
             }
             g.DrawImage(_emblem, new Rectangle(S(12), S(6), S(32), S(32)));

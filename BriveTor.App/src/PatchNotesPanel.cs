@@ -430,10 +430,10 @@ internal sealed class PatchNotesPanel : BackdropControl
         if (ScrollBar() is var (track, thumb))
         {
             using var trackBrush = new SolidBrush(Color.FromArgb(70, Theme.GoldDim));
-            using (var p = Theme.Rounded(track, track.Width / 2f)) g.FillPath(trackBrush, p);
+            using (var trackPath = Theme.Rounded(track, track.Width / 2f)) g.FillPath(trackBrush, trackPath);
             using var thumbBrush = new LinearGradientBrush(thumb, Theme.AmberHover, Theme.Gold, LinearGradientMode.Vertical);
-            using var p2 = Theme.Rounded(thumb, thumb.Width / 2f);
-            g.FillPath(thumbBrush, p2);
+            using var thumbPath = Theme.Rounded(thumb, thumb.Width / 2f);
+            g.FillPath(thumbBrush, thumbPath);
         }
     }
 
@@ -467,7 +467,7 @@ internal sealed class PatchNotesPanel : BackdropControl
             var width = Math.Min(textSize.Width + 16f * s, right - left - dateWidth - 12f * s);
             var rect = new RectangleF(left - 2f * s, y - 3.5f * s, width, textSize.Height + 7f * s);
             using (var halo = Theme.Rounded(RectangleF.Inflate(rect, 3f * s, 3f * s), rect.Height / 2f + 3f * s))
-            using (var halo2 = new SolidBrush(Color.FromArgb(46, Theme.Rune))) g.FillPath(halo2, halo);
+            using (var haloBrush = new SolidBrush(Color.FromArgb(46, Theme.Rune))) g.FillPath(haloBrush, halo);
             using (var path = Theme.Rounded(rect, rect.Height / 2f))
             using (var brush = new LinearGradientBrush(rect, Color.FromArgb(92, 227, 219), Color.FromArgb(44, 168, 162), LinearGradientMode.Vertical))
             {
@@ -484,11 +484,11 @@ internal sealed class PatchNotesPanel : BackdropControl
         }
 
         using var heading = Theme.DisplayFont(22f * s, FontStyle.Bold);
-        using var ink2 = new SolidBrush(Theme.Parchment);
+        using var titleInk = new SolidBrush(Theme.Parchment);
         // An empty or missing title falls back to the panel's name, so the letterhead is never
         // blank.
         var title = text?.Title is { Length: > 0 } t ? t : Strings.PatchNotes;
-        g.DrawString(title, heading, ink2, new RectangleF(left - 1f * s, 34f * s, right - left, 30f * s), fit);
+        g.DrawString(title, heading, titleInk, new RectangleF(left - 1f * s, 34f * s, right - left, 30f * s), fit);
 
         var mark = new RectangleF(left, 66f * s, right - left, 1.2f * s);
         using var ruleBrush = new LinearGradientBrush(new RectangleF(mark.X - 1f, mark.Y, mark.Width + 2f, mark.Height), Theme.Gold, Color.FromArgb(0, Theme.Gold), LinearGradientMode.Horizontal);
