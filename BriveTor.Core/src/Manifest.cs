@@ -78,10 +78,10 @@ public sealed record PublishOptions(
     /// <summary>Operator-visible build number.</summary>
     public string? Build { get; init; }
 
-    /// <summary>Expert path: the client wire contract for the launched executable.</summary>
+    /// <summary>The network protocol version of the launched executable.</summary>
     public int? Protocol { get; init; }
 
-    /// <summary>Expert path: executable path relative to the install root.</summary>
+    /// <summary>The executable's path relative to the install root.</summary>
     public string Executable { get; init; } = "Evvonex.exe";
 
     /// <summary>Client arguments after the launcher's positional metadata.</summary>
